@@ -93,7 +93,7 @@ namespace Braridex.IO {
                 lock (currentSessionLock) {
                     if (currentSession == value)
                         return;
-                    currentSession?.Dispose();
+                    ((IDisposable)currentSession)?.Dispose();
                     currentSession = value;
                     OnPropertyChanged(nameof(CurrentSession));
                 }

@@ -36,6 +36,7 @@ namespace Braridex.IO
         private CborStream controlSocket;
         private CborStream streamSocket;
         private FrameLoop frameLoop;
+        private MouseLoop mouseLoop;
         private OverlayManager overlayManager;
         private ControlInjector controlInjector;
         private CodecProbe codecProbe;
@@ -230,6 +231,8 @@ namespace Braridex.IO
             overlayManager = new OverlayManager();
             overlayManager.Start();
             frameLoop.Start();
+            mouseLoop = new MouseLoop(stream, frameDelayMs, probe.ActiveMonitorDetector, 2);
+            mouseLoop.Start();
             controlInjector = new ControlInjector(probe.ActiveMonitorDetector);
             codecProbe = probe;
             frameLoop.OverlayManager = overlayManager;
@@ -663,6 +666,8 @@ namespace Braridex.IO
         {
             frameLoop?.Dispose();
             frameLoop = null;
+            mouseLoop?.Dispose();
+            mouseLoop = null;
             overlayManager?.Dispose();
             overlayManager = null;
             codecProbe = null;

@@ -1,0 +1,96 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Braridex.IO.Tests
+{
+    /// <summary>
+    /// Runs stubs/server on a free loopback port for the whole test run, and plays the support
+    /// agent through its /agent routes.
+    /// </summary>
+    public sealed class StandIn : IDisposable
+    {
+        private readonly Process server;
+        private readonly HttpClient http = new HttpClient();
+
+        public StandIn()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Api = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+            listener.Stop();
+
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "server")))
+                root = Path.GetDirectoryName(root);
+            var dll = Path.Combine(root, "stubs", "server", "bin", "Debug", "net10.0", "BraridexServer.dll");
+            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Api} --Logging:LogLevel:Default=Warning") { UseShellExecute = false });
+            http.BaseAddress = Api;
+            Until(async () =>
+            {
+                try { return (await http.GetAsync("/agent/devices")).IsSuccessStatusCode; }
+                catch (HttpRequestException) { return false; }
+            }, "the stand-in to answer").Wait();
+        }
+
+        public Uri Api { get; }
+
+        public async Task<JToken> Get(string path)
+        {
+            var response = await http.GetAsync(path);
+            return response.IsSuccessStatusCode ? JToken.Parse(await response.Content.ReadAsStringAsync()) : null;
+        }
+
+        public async Task<byte[]> GetBytes(string path) => await http.GetByteArrayAsync(path);
+
+        /// <summary>
+        /// Posts the body as JSON; true when the stand-in took it.
+        /// </summary>
+        public async Task<bool> Post(string path, object body = null)
+        {
+            var content = new StringContent(body == null ? "" : JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            return (await http.PostAsync(path, content)).IsSuccessStatusCode;
+        }
+
+        /// <summary>
+        /// Sends an agent event on the session's stream socket.
+        /// </summary>
+        public Task<bool> Send(Session session, string name, object data) =>
+            Post($"/agent/sessions/{session.Code}/send", new { @event = name, data });
+
+        public static Task Until(Func<bool> condition, string what) => Until(() => Task.FromResult(condition()), what);
+
+        /// <summary>
+        /// Polls the condition until it holds, failing after 20 seconds.
+        /// </summary>
+        public static async Task Until(Func<Task<bool>> condition, string what)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!await condition())
+            {
+                if (clock.Elapsed > TimeSpan.FromSeconds(20))
+                    throw new TimeoutException("Timed out waiting for " + what);
+                await Task.Delay(50);
+            }
+        }
+
+        public void Dispose()
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
+    }
+
+    [CollectionDefinition("stand-in")]
+    public class StandInCollection : ICollectionFixture<StandIn>
+    {
+    }
+}
