@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -32,7 +33,17 @@ namespace Braridex.IO.Tests
             while (!Directory.Exists(Path.Combine(root, "stubs", "server")))
                 root = Path.GetDirectoryName(root);
             var dll = Path.Combine(root, "stubs", "server", "bin", "Debug", "net10.0", "BraridexServer.dll");
-            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Api} --Logging:LogLevel:Default=Warning") { UseShellExecute = false });
+            // Its output is read here, so that it never holds the runner's output open.
+            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Api} --Logging:LogLevel:Default=Warning")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            server.OutputDataReceived += (sender, line) => { if (line.Data != null) Console.WriteLine(line.Data); };
+            server.ErrorDataReceived += (sender, line) => { if (line.Data != null) Console.WriteLine(line.Data); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
             http.BaseAddress = Api;
             Until(async () =>
             {
@@ -52,18 +63,25 @@ namespace Braridex.IO.Tests
         public async Task<byte[]> GetBytes(string path) => await http.GetByteArrayAsync(path);
 
         /// <summary>
-        /// Posts the body as JSON; true when the stand-in took it.
+        /// Posts the body as JSON; the answer, or null when the stand-in refused it.
         /// </summary>
-        public async Task<bool> Post(string path, object body = null)
+        public async Task<JToken> Post(string path, object body = null)
         {
             var content = new StringContent(body == null ? "" : JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            return (await http.PostAsync(path, content)).IsSuccessStatusCode;
+            var response = await http.PostAsync(path, content);
+            var text = await response.Content.ReadAsStringAsync();
+            return !response.IsSuccessStatusCode ? null : text.Length == 0 ? new JObject() : JToken.Parse(text);
         }
+
+        public async Task<JToken> Device(string id) =>
+            ((JArray)await Get("/agent/devices")).FirstOrDefault(device => (string)device["id"] == id);
+
+        public Task<JToken> Session(Session session) => Get($"/agent/sessions/{session.Code}");
 
         /// <summary>
         /// Sends an agent event on the session's stream socket.
         /// </summary>
-        public Task<bool> Send(Session session, string name, object data) =>
+        public Task<JToken> Send(Session session, string name, object data) =>
             Post($"/agent/sessions/{session.Code}/send", new { @event = name, data });
 
         public static Task Until(Func<bool> condition, string what) => Until(() => Task.FromResult(condition()), what);
