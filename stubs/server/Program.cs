@@ -85,7 +85,10 @@ app.MapDelete("/api/1/devices/{id}", (string id) =>
 app.Map("/ws/devices/{id}", async (HttpContext context, string id) =>
 {
     if (!devices.TryGetValue(id, out var device))
+    {
+        context.Response.StatusCode = StatusCodes.Status404NotFound;
         return;
+    }
     await Accept(context, device.Token, peer => device.Socket = peer, (_, _) => Task.CompletedTask);
 });
 
@@ -118,14 +121,20 @@ app.MapPut("/api/1/sessions/{idOrCode}", async (string idOrCode, HttpRequest req
 app.Map("/ws/sessions/{id}/control", async (HttpContext context, string id) =>
 {
     if (!sessions.TryGetValue(id, out var session))
+    {
+        context.Response.StatusCode = StatusCodes.Status404NotFound;
         return;
+    }
     await Accept(context, session.ControlToken, peer => session.Controls.Add(peer), (_, _) => Task.CompletedTask);
 });
 
 app.Map("/ws/sessions/{id}/stream", async (HttpContext context, string id) =>
 {
     if (!sessions.TryGetValue(id, out var session))
+    {
+        context.Response.StatusCode = StatusCodes.Status404NotFound;
         return;
+    }
     await Accept(context, session.StreamToken, peer => session.Stream = peer, async (peer, message) =>
     {
         var data = message["data"];

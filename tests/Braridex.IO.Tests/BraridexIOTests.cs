@@ -61,9 +61,9 @@ namespace Braridex.IO.Tests
 
             braridex.CustomData = new Dictionary<string, object> { ["ticket"] = "T-1" };
 
-            await StandIn.Until(async () => (string)(await server.Device(braridex.DeviceId))["custom_data"]?["ticket"] == "T-1",
+            await StandIn.Until(async () => (string)(await server.Device(braridex.DeviceId)).SelectToken("custom_data.ticket") == "T-1",
                 "the device to register again");
-            await StandIn.Until(async () => (string)(await server.Session(session))["custom_data"]?["ticket"] == "T-1",
+            await StandIn.Until(async () => (string)(await server.Session(session)).SelectToken("custom_data.ticket") == "T-1",
                 "the session's custom data");
         }
 

@@ -21,6 +21,7 @@ namespace Braridex.IO.Tests
     {
         private readonly Process server;
         private readonly HttpClient http = new HttpClient();
+        private readonly string winApiLog = Path.Combine(Path.GetTempPath(), $"braridex-winapi-{Guid.NewGuid()}.log");
 
         public StandIn()
         {
@@ -28,6 +29,9 @@ namespace Braridex.IO.Tests
             listener.Start();
             Api = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
             listener.Stop();
+
+            // The WinApi stand-in appends a line for each call here.
+            Environment.SetEnvironmentVariable("BRARIDEX_WINAPI_LOG", winApiLog);
 
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs", "server")))
@@ -84,6 +88,12 @@ namespace Braridex.IO.Tests
         public Task<JToken> Send(Session session, string name, object data) =>
             Post($"/agent/sessions/{session.Code}/send", new { @event = name, data });
 
+        /// <summary>
+        /// The calls of that name that reached the WinApi stand-in so far.
+        /// </summary>
+        public string[] WinApiCalls(string name) =>
+            File.Exists(winApiLog) ? File.ReadAllLines(winApiLog).Where(line => line.StartsWith(name + " ")).ToArray() : new string[0];
+
         public static Task Until(Func<bool> condition, string what) => Until(() => Task.FromResult(condition()), what);
 
         /// <summary>
@@ -104,6 +114,7 @@ namespace Braridex.IO.Tests
         {
             server.Kill();
             server.WaitForExit();
+            File.Delete(winApiLog);
         }
     }
 
