@@ -187,7 +187,6 @@ app.MapGet("/agent/sessions/{code}", (string code) =>
     lock (session)
     {
         var json = session.ToJson();
-        json["control_sockets"] = session.Controls.Count;
         json["frames"] = session.Frames;
         json["frame_mime_type"] = session.FrameMimeType;
         json["mouse"] = session.Mouse?.DeepClone();

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -15,6 +16,7 @@ namespace Braridex.IO.Tests
 
         protected readonly StandIn server;
         protected readonly BraridexIO braridex = BraridexIO.Instance;
+        protected readonly ConcurrentQueue<Session> updated = new ConcurrentQueue<Session>();
         protected readonly ConcurrentQueue<Session> ended = new ConcurrentQueue<Session>();
         protected readonly ConcurrentQueue<Session> authorizing = new ConcurrentQueue<Session>();
         protected readonly ConcurrentQueue<Session> remoteControlRequests = new ConcurrentQueue<Session>();
@@ -27,6 +29,7 @@ namespace Braridex.IO.Tests
 
         public Task InitializeAsync()
         {
+            braridex.SessionUpdated += updated.Enqueue;
             braridex.SessionEnded += ended.Enqueue;
             braridex.SessionAuthorizing += authorizing.Enqueue;
             braridex.SessionRemoteControlRequested += remoteControlRequests.Enqueue;
@@ -38,6 +41,7 @@ namespace Braridex.IO.Tests
         {
             await braridex.Stop();
             braridex.CustomData = null;
+            braridex.SessionUpdated -= updated.Enqueue;
             braridex.SessionEnded -= ended.Enqueue;
             braridex.SessionAuthorizing -= authorizing.Enqueue;
             braridex.SessionRemoteControlRequested -= remoteControlRequests.Enqueue;
@@ -61,12 +65,13 @@ namespace Braridex.IO.Tests
                 new { @event = "probe", data = new { } }) != null, "the notification socket");
 
         /// <summary>
-        /// Creates a session and waits for its control socket, as an agent would before ending it.
+        /// Creates a session and waits until its control socket has connected and the session has
+        /// refetched itself, the second update, before the agent acts on it.
         /// </summary>
         protected async Task<Session> CreateSession()
         {
             var session = await braridex.CreateSession();
-            await StandIn.Until(async () => (int)(await server.Session(session))["control_sockets"] > 0, "the control socket");
+            await StandIn.Until(() => updated.Count(s => s == session) >= 2, "the control socket's refetch");
             return session;
         }
 
