@@ -21,7 +21,7 @@ namespace Braridex.IO.Screenshare
         private readonly object encodeLock = new object();
         private readonly string[] supportedCodecs = GetSupportedCodecs();
         private float scale = 1;
-        private string codec;
+        private ImageCodecInfo encoder;
         private byte[] lastFrame;
 
         public ActiveMonitorDetector ActiveMonitorDetector { get; } = new ActiveMonitorDetector();
@@ -51,8 +51,9 @@ namespace Braridex.IO.Screenshare
         /// </summary>
         public void SetCodecsToUse(IEnumerable<string> codecs)
         {
+            var codec = (codecs ?? supportedCodecs).FirstOrDefault(supportedCodecs.Contains) ?? supportedCodecs.First();
             lock (encodeLock)
-                codec = (codecs ?? supportedCodecs).FirstOrDefault(supportedCodecs.Contains) ?? supportedCodecs.First();
+                encoder = FindEncoder(codec);
         }
 
         /// <summary>
@@ -63,7 +64,7 @@ namespace Braridex.IO.Screenshare
         {
             lock (encodeLock)
             {
-                mimeType = "image/" + codec;
+                mimeType = encoder.MimeType;
 
                 using (var screen = new Bitmap(info.Width, info.Height))
                 using (var stream = new MemoryStream())
@@ -73,7 +74,7 @@ namespace Braridex.IO.Screenshare
 
                     var size = new Size(Math.Max(1, (int)(info.Width * scale)), Math.Max(1, (int)(info.Height * scale)));
                     using (var frame = new Bitmap(screen, size))
-                        frame.Save(stream, FindEncoder(codec), null);
+                        frame.Save(stream, encoder, null);
 
                     var bytes = stream.ToArray();
                     if (!force && lastFrame != null && bytes.SequenceEqual(lastFrame))
