@@ -52,6 +52,14 @@ static Task<bool> Relay(Peer? peer, JsonObject body)
     return peer?.Send(message) ?? Task.FromResult(false);
 }
 
+// Copies the named fields that the body holds into the resource.
+static void Apply(JsonObject body, JsonObject resource, params string[] names)
+{
+    foreach (var name in names)
+        if (body.ContainsKey(name))
+            resource[name] = body[name]?.DeepClone();
+}
+
 static async Task Accept(HttpContext context, string token, Action<Peer> connected, Func<Peer, CBORObject, Task> received)
 {
     if (!context.WebSockets.IsWebSocketRequest || context.Request.Headers.Authorization != $"Bearer {token}")
@@ -105,9 +113,7 @@ app.MapPut("/api/1/sessions/{idOrCode}", async (string idOrCode, HttpRequest req
     var body = await ReadJson(request);
     lock (session)
     {
-        foreach (var name in new[] { "state", "remote_control", "device", "custom_data", "capabilities" })
-            if (body.ContainsKey(name))
-                session.Resource[name] = body[name]?.DeepClone();
+        Apply(body, session.Resource, "state", "remote_control", "device", "custom_data", "capabilities");
         // From "active" on, the session also carries its stream socket.
         if (session.Resource["state"]?.GetValue<string>() == "active")
         {
@@ -204,9 +210,7 @@ app.MapPost("/agent/sessions/{code}/join", async (string code, HttpRequest reque
     return await Change(code, session =>
     {
         session.Resource["agent"] = Session.Agent();
-        foreach (var name in new[] { "require_consent", "video_codecs", "scale" })
-            if (body.ContainsKey(name))
-                session.Resource[name] = body[name]?.DeepClone();
+        Apply(body, session.Resource, "require_consent", "video_codecs", "scale");
     });
 });
 
