@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 
 namespace Braridex.IO.Example
 {
@@ -12,6 +13,9 @@ namespace Braridex.IO.Example
     {
         private static async Task Main(string[] args)
         {
+            // Mono's MessageBox is a Form: the default prompts would leave a context on the pool thread that never pumps.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+
             if (args.Length < 2)
             {
                 Console.WriteLine("Usage: Example.exe API-ADDRESS LICENCE-KEY [SESSION-CODE | wait]");
