@@ -189,11 +189,10 @@ namespace Braridex.IO {
                         "Capabilities should be an array or collection. If you'd like to disable all capabilities use an empty array instead.");
                 if (isStarted)
                     throw new InvalidOperationException("Cannot change capabilities while Braridex is started");
-                // Keeps a capability if it contains any available name as a substring. For
-                // example, "laser" and "pointer-x" are kept, and "remote" is dropped with a
-                // warning.
+                // Keeps a capability only if it is an available name. For example, "laser" is
+                // kept, and "pointer-x" and "remote" are dropped with a warning.
                 capabilities = value.Where(capability => {
-                    if (Device.availableCapabilities.Any(capability.Contains))
+                    if (Device.availableCapabilities.Contains(capability))
                         return true;
                     Trace.WriteLine($"Warning: Capability '{capability}' not supported. Ignoring...");
                     return false;

@@ -102,6 +102,13 @@ namespace Braridex.IO
                 return;
             }
 
+            // Dispose during the attempt set Closing, which stands: the new socket is dropped.
+            if (state == WebSocketState.Closing)
+            {
+                socket.Dispose();
+                return;
+            }
+
             state = WebSocketState.Connected;
 
             Connected?.Invoke(this);
@@ -174,6 +181,11 @@ namespace Braridex.IO
                 try
                 {
                     await socket.ConnectAsync(uri, CancellationToken.None);
+                    if (state == WebSocketState.Closing)
+                    {
+                        socket.Dispose();
+                        break;
+                    }
                     state = WebSocketState.Connected;
 
                     // Each successful connection owns exactly one receive loop.
@@ -183,6 +195,8 @@ namespace Braridex.IO
                 catch
                 {
                     socket.Dispose();
+                    if (state == WebSocketState.Closing)
+                        break;
                     attemptNum++;
 
                     var time = GetReconnectDelay(attemptNum);
@@ -217,9 +231,15 @@ namespace Braridex.IO
                     return;
                 }
 
-                // A close frame from the server ends the loop without reconnecting.
+                // A close frame ends the loop when this stream is closing. One that the server
+                // sends unasked hands over to Reconnect, as a failed receive does.
                 if (result.CloseStatus.HasValue)
-                    break;
+                {
+                    if (state != WebSocketState.Connected)
+                        break;
+                    await Reconnect();
+                    return;
+                }
 
                 count += result.Count;
 
@@ -342,10 +362,8 @@ namespace Braridex.IO
             if (state != WebSocketState.Connected)
                 return;
 
-            messageId++;
-
             // The caller's object is modified: it receives this message id.
-            obj.Add("id", messageId);
+            obj.Add("id", Interlocked.Increment(ref messageId));
 
             var buffer = obj.EncodeToBytes();
 

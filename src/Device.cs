@@ -124,7 +124,9 @@ namespace Braridex.IO {
                     // The server-provided delay is in seconds, for example 300 becomes 300000 ms.
                     // If it is missing or not a long, 0 gives an immediate re-registration.
                     registrationDelay = Get(PROPERTY_NEXT_REGISTRATION, 0L);
-                    await UpdateNotificationSocket();
+                    // Stop may have come while the update was awaited; no socket is opened after
+                    // it.
+                    if (isStarted) await UpdateNotificationSocket();
                 }
 
                 try {
@@ -156,9 +158,9 @@ namespace Braridex.IO {
                 info.Add("app_id", title.Title);
             }
 
-            var version = assembly.GetCustomAttribute<AssemblyVersionAttribute>();
+            var version = assembly.GetName().Version;
             if (version != null) {
-                info.Add("app_version", version.Version);
+                info.Add("app_version", version.ToString());
             } else {
                 var fileVersion = assembly.GetCustomAttribute<AssemblyFileVersionAttribute>();
                 if (fileVersion != null)

@@ -82,9 +82,7 @@ namespace Braridex.IO
             {
                 // Only one out event is sent; later positions outside the monitor are dropped.
                 if (mouseState == MouseState.MouseOut) return;
-                // mouseState is already MouseOut here, so the out event is sent only if the
-                // position moved beyond precision.
-                state = mouseState = MouseState.MouseOut;
+                state = MouseState.MouseOut;
             }
 
             var position = new Point(x, y);
@@ -97,8 +95,8 @@ namespace Braridex.IO
             {
                 {"type", "Mouse"},
                 {"state", mouseState.ToString().ToLower()},
-                {"x", (double)x / info.Rect.Width},
-                {"y", (double)y / info.Rect.Height},
+                {"x", (double)(x - info.Rect.X) / info.Rect.Width},
+                {"y", (double)(y - info.Rect.Y) / info.Rect.Height},
                 {"timestamp", DateTime.UtcNow}
             });
             await socket.Send(buffer);

@@ -131,9 +131,9 @@ namespace Braridex.IO
             var lockTaken = false;
             try
             {
-                // TryEnter does not wait, so a contended update goes ahead without the lock; the
-                // finally block releases only a lock that was taken.
-                graphicLock.TryEnter(ref lockTaken);
+                // Redraw reads these under the same lock, so an update waits for a paint in
+                // progress.
+                graphicLock.Enter(ref lockTaken);
                 this.laserPoint = pt;
                 this.hasLaserPointer = true;
             }
@@ -153,7 +153,7 @@ namespace Braridex.IO
             var lockTaken = false;
             try
             {
-                graphicLock.TryEnter(ref lockTaken);
+                graphicLock.Enter(ref lockTaken);
                 this.hasLaserPointer = false;
             }
             finally
@@ -169,7 +169,7 @@ namespace Braridex.IO
             var lockTaken = false;
             try
             {
-                graphicLock.TryEnter(ref lockTaken);
+                graphicLock.Enter(ref lockTaken);
 
                 // The window owns the bitmap it receives and disposes the previous one; callers
                 // must not reuse it after passing it in.
@@ -190,7 +190,7 @@ namespace Braridex.IO
             var lockTaken = false;
             try
             {
-                graphicLock.TryEnter(ref lockTaken);
+                graphicLock.Enter(ref lockTaken);
 
                 this.drawingBitmap?.Dispose();
                 this.drawingBitmap = null;
@@ -267,9 +267,18 @@ namespace Braridex.IO
         {
             var metrics = new Helpers.Metrics(Helpers.Metrics.MetricsMode.Dummy);
 
-            using (Graphics g = Graphics.FromImage(backBuffer))
+            var lockTaken = false;
+            try
             {
-                PaintWindow(g, ref metrics);
+                graphicLock.Enter(ref lockTaken);
+                using (Graphics g = Graphics.FromImage(backBuffer))
+                {
+                    PaintWindow(g, ref metrics);
+                }
+            }
+            finally
+            {
+                if (lockTaken) graphicLock.Exit(false);
             }
 
             SetBitmap(backBuffer, ref metrics);
@@ -322,8 +331,6 @@ namespace Braridex.IO
             }
             finally
             {
-                User32.ReleaseDC(IntPtr.Zero, screenDC);
-
                 if (hBitmap != IntPtr.Zero)
                 {
                     // The old bitmap is selected back before the new one is deleted; a bitmap
@@ -345,11 +352,11 @@ namespace Braridex.IO
 
             var dpiFact = g.DpiX / 96f;
 
-            // The offset uses the unscaled size, so above 96 DPI the circle grows right and down
-            // from the point. At 144 DPI it is 24 pixels, starting 8 pixels up and left.
+            // The circle is centred on the point at any DPI. At 144 DPI it is 24 pixels, starting
+            // 12 pixels up and left.
             var rect = new Rectangle(
-                laserPoint.X - LASER_SIZE / 2,
-                laserPoint.Y - LASER_SIZE / 2,
+                laserPoint.X - (int)(LASER_SIZE * dpiFact) / 2,
+                laserPoint.Y - (int)(LASER_SIZE * dpiFact) / 2,
                 (int)(LASER_SIZE * dpiFact),
                 (int)(LASER_SIZE * dpiFact));
 

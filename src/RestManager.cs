@@ -80,9 +80,10 @@ namespace Braridex.IO
                 }
                 else if (response.ContentType != null && response.ContentType.Contains("json"))
                 {
-                    // A JSON error body is read as Error; a body that deserializes to null would
-                    // make the trace line below throw.
-                    error = JsonConvert.DeserializeObject<Error>(response.Content);
+                    // A JSON error body is read as Error; an empty or null one counts as a bare
+                    // HTTP failure.
+                    error = JsonConvert.DeserializeObject<Error>(response.Content)
+                        ?? new Error() { Message = $"HTTP {(int)response.StatusCode} received" };
                 }
                 else
                 {

@@ -47,7 +47,7 @@ namespace Braridex.IO {
             if (!resource.TryGetValue(name, out var obj))
                 return @default;
             if (obj is JArray array)
-                return array.Select(o => o?.ToString());
+                return array.Select(o => o.Type == JTokenType.Null ? null : o.ToString());
             if (obj is string[] stringArray)
                 return stringArray;
             if (obj is object[] objArray)

@@ -147,10 +147,12 @@ namespace Braridex.IO
         #region Socket Methods
         private void UpdateControlSocket()
         {
-            if (State == SessionState.Ended && controlSocket != null)
+            // An ended session keeps no socket, even when its snapshot still names one.
+            if (State == SessionState.Ended)
             {
-                controlSocket.Dispose();
+                controlSocket?.Dispose();
                 controlSocket = null;
+                return;
             }
 
             var token = ControlToken;
@@ -189,10 +191,11 @@ namespace Braridex.IO
 
         private void UpdateStreamSocket()
         {
-            if (State == SessionState.Ended && streamSocket != null)
+            if (State == SessionState.Ended)
             {
-                streamSocket.Dispose();
+                streamSocket?.Dispose();
                 streamSocket = null;
+                return;
             }
 
             var token = StreamToken;
@@ -354,9 +357,11 @@ namespace Braridex.IO
 
             System.Drawing.Bitmap annotationImage;
 
+            // A decoded image needs its stream for its whole life, so the overlay gets a copy.
             using (var imageStream = new System.IO.MemoryStream(image))
+            using (var decoded = System.Drawing.Image.FromStream(imageStream))
             {
-                annotationImage = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(imageStream);
+                annotationImage = new System.Drawing.Bitmap(decoded);
             }
 
             overlayManager.SetDrawing(annotationImage, x, y, width, height);

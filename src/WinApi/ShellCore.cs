@@ -15,7 +15,7 @@ namespace Braridex.IO.WinApi
             Effective = 0, // (defualt) should take into account all effects on the DPI - user preference, accessibility, and system settings.
             Angular = 1,
             Raw = 2, // doens't take any system scaling into account
-            Default = 3
+            Default = Effective
         }
 
         [System.Runtime.InteropServices.DllImport(LIB_NAME)]
@@ -27,7 +27,7 @@ namespace Braridex.IO.WinApi
         private static bool isAvailable = true;
 
         // 受け取ったscaleを1.0で扱うように調整
-        public static float GetMonitorScale(IntPtr hMonitor, MonitorDpiType dpiType = MonitorDpiType.Raw)
+        public static float GetMonitorScale(IntPtr hMonitor, MonitorDpiType dpiType = MonitorDpiType.Effective)
         {
             if (!isAvailable)
             {

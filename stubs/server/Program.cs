@@ -220,6 +220,15 @@ app.MapPost("/agent/sessions/{code}/remote_control", (string code) =>
 app.MapPost("/agent/sessions/{code}/end", (string code) =>
     Change(code, session => session.Resource["state"] = "ended"));
 
+// The server closes the session's stream socket, as on a restart.
+app.MapPost("/agent/sessions/{code}/close", async (string code) =>
+{
+    if (FindSession(code) is not { Stream: Peer peer })
+        return NotFound("Session stream");
+    await peer.Close();
+    return Results.Ok();
+});
+
 app.MapPost("/agent/sessions/{code}/send", async (string code, HttpRequest request) =>
     FindSession(code) is Session session && await Relay(session.Stream, await ReadJson(request))
         ? Results.Ok() : NotFound("Session stream"));
@@ -295,15 +304,7 @@ class Session
 
     public static JsonObject Agent() => new() { ["name"] = "Support Agent" };
 
-    // An ended session has no sockets left to connect to.
-    public JsonObject ToJson()
-    {
-        var json = Resource.DeepClone().AsObject();
-        if (json["state"]?.GetValue<string>() == "ended")
-            foreach (var name in new[] { "control_url", "control_token", "stream_url", "stream_token" })
-                json.Remove(name);
-        return json;
-    }
+    public JsonObject ToJson() => Resource.DeepClone().AsObject();
 }
 
 class Peer(WebSocket socket)
@@ -321,6 +322,19 @@ class Peer(WebSocket socket)
         catch (Exception e) when (e is WebSocketException or InvalidOperationException or ObjectDisposedException)
         {
             return false;
+        }
+        finally
+        {
+            sendLock.Release();
+        }
+    }
+
+    public async Task Close()
+    {
+        await sendLock.WaitAsync();
+        try
+        {
+            await socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, null, CancellationToken.None);
         }
         finally
         {

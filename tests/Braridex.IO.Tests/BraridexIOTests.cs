@@ -20,7 +20,7 @@ namespace Braridex.IO.Tests
             await Assert.ThrowsAsync<InvalidOperationException>(() => braridex.Start());
 
             braridex.Capabilities = new[] { "laser", "pointer-x", "remote" };
-            Assert.Equal(new[] { "laser", "pointer-x" }, braridex.Capabilities);
+            Assert.Equal(new[] { "laser" }, braridex.Capabilities);
 
             braridex.License = "test-licence";
             await braridex.Start();

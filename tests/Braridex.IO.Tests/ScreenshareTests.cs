@@ -56,6 +56,18 @@ namespace Braridex.IO.Tests
         }
 
         [Fact]
+        public async Task TheStreamComesBackWhenTheServerClosesIt()
+        {
+            var session = await ActiveSession();
+            var frames = (int)(await server.Session(session))["frames"];
+
+            await server.Post($"/agent/sessions/{session.Code}/close");
+
+            await StandIn.Until(async () => await server.Send(session, "sync", new { }) != null, "the stream to reconnect");
+            await StandIn.Until(async () => (int)(await server.Session(session))["frames"] > frames, "a frame on the new stream");
+        }
+
+        [Fact]
         public async Task TheUsersMouseReachesTheAgent()
         {
             var session = await ActiveSession();

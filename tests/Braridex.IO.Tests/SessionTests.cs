@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -25,6 +27,33 @@ namespace Braridex.IO.Tests
             await StandIn.Until(() => ended.Contains(session), "the agent's end");
             Assert.Null(braridex.CurrentSession);
             Assert.Null(await braridex.GetSession("unknown"));
+        }
+
+        [Fact]
+        public async Task GetSessionIsNullWhenTheServerFailsWithAnEmptyJsonBody()
+        {
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var api = new Uri($"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/");
+            port.Stop();
+            // A server that fails with a JSON type and no body.
+            var failing = new HttpListener();
+            failing.Prefixes.Add(api.ToString());
+            failing.Start();
+            var answered = failing.GetContextAsync().ContinueWith(context =>
+            {
+                context.Result.Response.StatusCode = 503;
+                context.Result.Response.ContentType = "application/json";
+                context.Result.Response.Close();
+            });
+            braridex.Api = api;
+            braridex.License = "test-licence";
+            braridex.Registration = false;
+            await braridex.Start();
+
+            Assert.Null(await braridex.GetSession("123456"));
+            await answered;
+            failing.Stop();
         }
 
         [Fact]
