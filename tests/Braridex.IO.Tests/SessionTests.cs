@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -32,10 +31,7 @@ namespace Braridex.IO.Tests
         [Fact]
         public async Task GetSessionIsNullWhenTheServerFailsWithAnEmptyJsonBody()
         {
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            var api = new Uri($"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/");
-            port.Stop();
+            var api = StandIn.FreeLoopbackAddress();
             // A server that fails with a JSON type and no body.
             var failing = new HttpListener();
             failing.Prefixes.Add(api.ToString());

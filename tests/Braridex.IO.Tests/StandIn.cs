@@ -25,10 +25,7 @@ namespace Braridex.IO.Tests
 
         public StandIn()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Api = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
-            listener.Stop();
+            Api = FreeLoopbackAddress();
 
             // The WinApi stand-in appends a line for each call here.
             Environment.SetEnvironmentVariable("BRARIDEX_WINAPI_LOG", winApiLog);
@@ -57,6 +54,18 @@ namespace Braridex.IO.Tests
         }
 
         public Uri Api { get; }
+
+        /// <summary>
+        /// An address on a loopback port that is free now.
+        /// </summary>
+        public static Uri FreeLoopbackAddress()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var address = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+            listener.Stop();
+            return address;
+        }
 
         public async Task<JToken> Get(string path)
         {
